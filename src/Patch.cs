@@ -81,7 +81,7 @@ namespace MoreSlotID_PH
                 // The merge tool runs with the temp folder as working directory, so
                 // UnityEngine.dll is copied there for it to resolve.
                 var unityEngineTempPath = Path.Combine(Path.GetTempPath(), "UnityEngine.dll");
-                File.Copy(Path.GetDirectoryName(path) + "\\UnityEngine.dll", unityEngineTempPath, true);
+                File.Copy(Path.Combine(Path.GetDirectoryName(path), "UnityEngine.dll"), unityEngineTempPath, true);
 
                 var tempAssemblyPath = Path.Combine(Path.GetTempPath(), "Assembly-CSharp.dll");
 

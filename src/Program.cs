@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using MoreSlotID_PH;
 using System.Reflection;
 
@@ -29,13 +30,13 @@ namespace MoreSlotID_PH
                     case 1:
                         {
                             // Relative path, so the tool must be started from the game folder.
-                            Patch.Mod(@"PlayHome32bit_Data\Managed\Assembly-CSharp.dll");
+                            Patch.Mod(Path.Combine("PlayHome32bit_Data", "Managed", "Assembly-CSharp.dll"));
                             break;
                         }
 
                     case 2:
                         {
-                            Patch.Mod(@"PlayHome64bit_Data\Managed\Assembly-CSharp.dll");
+                            Patch.Mod(Path.Combine("PlayHome64bit_Data", "Managed", "Assembly-CSharp.dll"));
                             break;
                         }
                     default:
