@@ -10,6 +10,9 @@ public class PatchTests
 {
     readonly string game = Directory.CreateTempSubdirectory("game").FullName;
 
+    public PatchTests() =>
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "MoreSlotID_PH.exe"), Path.Combine(game, "MoreSlotID_PH.exe"));
+
     string Managed(string bits = "64") => Path.Combine(game, $"PlayHome{bits}bit_Data", "Managed");
     string GameFile(string bits = "64") => Path.Combine(Managed(bits), "Assembly-CSharp.dll");
 
@@ -23,7 +26,6 @@ public class PatchTests
 
     string Run(string keys)
     {
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "MoreSlotID_PH.exe"), Path.Combine(game, "MoreSlotID_PH.exe"), true);
         var start = new ProcessStartInfo("script", "-qec \"mono MoreSlotID_PH.exe\" /dev/null")
         {
             WorkingDirectory = game,
