@@ -61,6 +61,8 @@ namespace MoreSlotID_PH
             var resourceName = "MoreSlotID_PH." + new AssemblyName(args.Name).Name + ".dll";
             using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
             {
+                // Not embedded (a satellite resource assembly, for example): let the runtime go on.
+                if (stream == null) return null;
                 var array = new byte[stream.Length];
                 stream.Read(array, 0, array.Length);
                 return Assembly.Load(array);
